@@ -4,7 +4,7 @@
 # by default), then the overlay pointed at that trade site. Exit in the tray menu stops all three.
 set -eu
 cd "$(dirname "$0")"
-for project in src stubs/Game stubs/TradeServer; do dotnet build "$project" -nologo -v q "-clp:ErrorsOnly;NoSummary"; done
+for project in src stubs/Game stubs/TradeServer; do dotnet build "$project" -nologo -v q; done
 port=${TRADE_PORT:-8765}
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 mono stubs/TradeServer/bin/Debug/net48/TradeServer.exe "$port" &

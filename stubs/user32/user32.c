@@ -55,6 +55,9 @@ static void *hotkey_loop(void *unused)
     while ((event = xcb_wait_for_event(conn))) {
         xcb_key_press_event_t *press = (xcb_key_press_event_t *)event;
         uint16_t state = press->state & (XCB_MOD_MASK_1 | XCB_MOD_MASK_CONTROL | XCB_MOD_MASK_SHIFT | XCB_MOD_MASK_4);
+        /* As on Windows, only the key press is taken: its release and those of the modifiers
+           still reach the focused window. */
+        xcb_ungrab_keyboard(conn, XCB_CURRENT_TIME);
         pthread_mutex_lock(&lock);
         for (int i = 0; (event->response_type & 0x7f) == XCB_KEY_PRESS && i < hotkey_count; i++) {
             if (hotkeys[i].key != press->detail || hotkeys[i].mods != state) continue;
