@@ -72,7 +72,7 @@ internal sealed class Trade2Client
 
     private static HttpClient CreateHttpClient()
     {
-        var client = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        var client = new HttpClient();
         // The trade site asks every client to name itself in the User-Agent.
         client.DefaultRequestHeaders.UserAgent.ParseAdd("PoE2BlueprintOverlay/1.0");
         return client;
