@@ -107,11 +107,12 @@ int RegisterHotKey(void *hwnd, int id, unsigned int mods, unsigned int vk)
     Display *d = display();
     xcb_keycode_t key = d ? XKeysymToKeycode(d, keysym_of(vk)) : 0;
     if (!key) return 0;
+    uint16_t state = x_mods(mods);
     xcb_generic_error_t *error = xcb_request_check(conn,
-        xcb_grab_key_checked(conn, 0, root, x_mods(mods), key, XCB_GRAB_MODE_ASYNC, XCB_GRAB_MODE_ASYNC));
+        xcb_grab_key_checked(conn, 0, root, state, key, XCB_GRAB_MODE_ASYNC, XCB_GRAB_MODE_ASYNC));
     pthread_mutex_lock(&lock);
     int ok = !error && hotkey_count < MAX_HOTKEYS;
-    if (ok) hotkeys[hotkey_count++] = (HotKey){ (xcb_window_t)(uintptr_t)hwnd, id, key, x_mods(mods) };
+    if (ok) hotkeys[hotkey_count++] = (HotKey){ (xcb_window_t)(uintptr_t)hwnd, id, key, state };
     pthread_mutex_unlock(&lock);
     free(error);
     return ok;
